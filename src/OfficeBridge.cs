@@ -112,7 +112,8 @@ internal static class OfficeBridge
         Instance inst = Get(req.Kind!);
         // Zero or negative means the 90,000 ms default, which is 90 s.
         int timeout = req.TimeoutMs > 0 ? req.TimeoutMs : 90000;
-        using var done = new ManualResetEventSlim(false);
+        // Not disposed: the time-limit thread may first wait on it after this method has returned.
+        var done = new ManualResetEventSlim(false);
         new Thread(() =>
         {
             // Returns at once when done is set, which the finally below does whether the convert
