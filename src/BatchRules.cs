@@ -14,7 +14,7 @@ public static class BatchRules
 
     // The sheets of copy C go in before those of copy C+1; in duplex a copy with an odd
     // number of faces gets a blank back so the next copy starts on a fresh sheet.
-    public static List<BatchFace> Plan(IReadOnlyList<(int One, int Two)> files, bool duplex)
+    public static List<BatchFace> Plan(IReadOnlyList<(int Pages, int Copies)> files, bool duplex)
     {
         var plan = new List<BatchFace>();
         for (var item = 0; item < files.Count; item++)
