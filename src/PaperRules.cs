@@ -36,9 +36,9 @@ public static class PaperRules
             // 11.70 gives 1.
             var slack = Math.Max(Math.Abs(narrower - goal.Width), Math.Abs(wider - goal.Height));
             if (slack > Tolerance) continue;
-            var score = (papers[i].Display.Contains("borderless", StringComparison.OrdinalIgnoreCase), slack);
+            var score = (Borderless: papers[i].Display.Contains("borderless", StringComparison.OrdinalIgnoreCase), Slack: slack);
             // A bordered paper is preferred to a borderless one, then the closest fit.
-            if (best < 0 || (!score.Item1 && bestScore.Borderless) || (score.Item1 == bestScore.Borderless && slack < bestScore.Slack))
+            if (best < 0 || (!score.Borderless && bestScore.Borderless) || (score.Borderless == bestScore.Borderless && slack < bestScore.Slack))
                 (best, bestScore) = (i, score);
         }
 
