@@ -234,7 +234,7 @@ internal static class OfficeBridge
             {
                 // Reading Name checks that the app still answers; if it throws, the dead app is
                 // forgotten without quitting and a new one is started.
-                _ = ((dynamic)existing.App!).Name;
+                _ = existing.App!.Name;
                 return existing;
             }
             catch
@@ -291,17 +291,17 @@ internal static class OfficeBridge
                 Try(() => app.ScreenUpdating = false);
                 dynamic opts = app.Options;
                 Remember(inst, "UpdateLinksAtOpen",
-                    () => (object)opts.UpdateLinksAtOpen, v => opts.UpdateLinksAtOpen = v, false);
+                    () => opts.UpdateLinksAtOpen, v => opts.UpdateLinksAtOpen = v, false);
                 Remember(inst, "UpdateLinksAtPrint",
-                    () => (object)opts.UpdateLinksAtPrint, v => opts.UpdateLinksAtPrint = v, false);
+                    () => opts.UpdateLinksAtPrint, v => opts.UpdateLinksAtPrint = v, false);
                 Remember(inst, "UpdateFieldsAtPrint",
-                    () => (object)opts.UpdateFieldsAtPrint, v => opts.UpdateFieldsAtPrint = v, false);
+                    () => opts.UpdateFieldsAtPrint, v => opts.UpdateFieldsAtPrint = v, false);
                 Remember(inst, "ConfirmConversions",
-                    () => (object)opts.ConfirmConversions, v => opts.ConfirmConversions = v, false);
+                    () => opts.ConfirmConversions, v => opts.ConfirmConversions = v, false);
                 Remember(inst, "WarnBeforeSavingPrintingSendingMarkup",
-                    () => (object)opts.WarnBeforeSavingPrintingSendingMarkup, v => opts.WarnBeforeSavingPrintingSendingMarkup = v, false);
+                    () => opts.WarnBeforeSavingPrintingSendingMarkup, v => opts.WarnBeforeSavingPrintingSendingMarkup = v, false);
                 Remember(inst, "SavePropertiesPrompt",
-                    () => (object)opts.SavePropertiesPrompt, v => opts.SavePropertiesPrompt = v, false);
+                    () => opts.SavePropertiesPrompt, v => opts.SavePropertiesPrompt = v, false);
                 break;
             case "excel":
                 Try(() => app.Visible = false);
